@@ -161,8 +161,8 @@ namespace PartnerCadApi.Controllers.v1
 
             // Linked records are fetched one after another, so the response time grows with the
             // number of vehicles and names.
-            var vehicleResponsesJson = await GetRelatedRecordsWithRetry(bearerToken, fromName, settings[CENTRAL_SQUARE_ENDPOINT_URI_SETTING_KEY], vehicleUris);
-            var nameResponsesJson = await GetRelatedRecordsWithRetry(bearerToken, fromName, settings[CENTRAL_SQUARE_ENDPOINT_URI_SETTING_KEY], nameUris);
+            var vehicleResponsesJson = await GetRelatedRecords(bearerToken, fromName, settings[CENTRAL_SQUARE_ENDPOINT_URI_SETTING_KEY], vehicleUris);
+            var nameResponsesJson = await GetRelatedRecords(bearerToken, fromName, settings[CENTRAL_SQUARE_ENDPOINT_URI_SETTING_KEY], nameUris);
 
             // Construct the joined payload
             var joinedPayload = new JObject
@@ -279,7 +279,7 @@ namespace PartnerCadApi.Controllers.v1
         /// reason, including a 401, is left out without notice, so the array can be shorter than
         /// the list of URIs or empty.
         /// </summary>
-        private async Task<JArray> GetRelatedRecordsWithRetry(string accessToken, string fromUser, string baseEndpoint, List<string> listOfUriPaths)
+        private async Task<JArray> GetRelatedRecords(string accessToken, string fromUser, string baseEndpoint, List<string> listOfUriPaths)
         {
             var responsesJson = new JArray();
             foreach (var uriPath in listOfUriPaths)
